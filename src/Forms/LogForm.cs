@@ -38,7 +38,7 @@ public class LogForm : Form
         };
 
         Text = "Obsaren CloudBridge — Log";
-        Icon = Theme.TryLoadAppIcon();
+        Icon = Theme.TryLoadAppIcon(SystemInformation.SmallIconSize.Width);
         StartPosition = FormStartPosition.CenterParent;
         ClientSize = new Size(880, 520);
         MinimumSize = new Size(560, 320);

@@ -4,14 +4,6 @@ using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.SignalR.Client;
 namespace CloudBridgeClient.Services;
 
-public enum ConnectionState
-{
-	Unconfigured,
-	Disconnected,
-	Connecting,
-	Connected
-}
-
 /// <summary>
 /// Owns the SignalR connection to the CloudBridge server: connect, register the
 /// selected printers for the configured company, receive cloud actions,

@@ -4,7 +4,7 @@ using System.Drawing.Printing;
 using CloudBridgeClient.Models;
 
 using BitmapWriter = ZXing.BarcodeWriter<System.Drawing.Bitmap>;
-using BitmapRenderer = ZXing.Windows.Compatibility.BitmapRenderer;
+using BitmapRenderer = ZXing.Rendering.BitmapRenderer;
 
 namespace CloudBridgeClient.Services;
 
@@ -118,7 +118,7 @@ public sealed class PosLabelPrintJob : IDisposable
             y += priceFont.GetHeight(g) + contentGap;
         }
 
-        if (!string.IsNullOrEmpty(_item.Barcode) && _item.BarcodeFormat != BarcodeFormat.Default)
+        if (!string.IsNullOrEmpty(_item.Barcode) && _item.BarcodeFormat != BarcodeFormat.None)
         {
             try
             {
@@ -185,8 +185,8 @@ public sealed class PosLabelPrintJob : IDisposable
         float dpiHeight = g.DpiY / UnitsPerInch;
 
         // At least 1 pixel, since the writer needs positive dimensions.
-        int bitmapWidth = Math.Max(1, (int)MathF.Round(barcodeColumnWidth * dpiWidth));
-        int bitmapHeight = Math.Max(1, (int)MathF.Round(barcodeHeight * dpiHeight));
+        int bitmapWidth = Math.Max(1, (int)Math.Round(barcodeColumnWidth * dpiWidth));
+        int bitmapHeight = Math.Max(1, (int)Math.Round(barcodeHeight * dpiHeight));
 
         var barcodeWriter = new BitmapWriter();
         barcodeWriter.Format = ToZXingFormat(_item.BarcodeFormat);
