@@ -1,5 +1,5 @@
 // Stand-in for EO.Pdf's PdfDocument, which no package registry here serves. It parses the PDF with
-// PdfPig and prints the words of each page at their places; being unlicensed, every printed page
+// PdfPig and prints the letters of each page at their places; being unlicensed, every printed page
 // carries an evaluation line (see Runtime).
 using System.Drawing;
 using System.Drawing.Printing;
@@ -23,7 +23,7 @@ public sealed class PdfDocument
         using var buffer = new MemoryStream();
         stream.CopyTo(buffer);
         using var document = UglyToad.PdfPig.PdfDocument.Open(buffer.ToArray());
-        Pages = document.GetPages().Select(page => new PdfPage(page.Height, page.GetWords().ToList())).ToList();
+        Pages = document.GetPages().Select(page => new PdfPage(page.Height, page.Letters.ToList())).ToList();
     }
 
     /// <summary>Spools one printer page per PDF page and blocks until the job is queued.</summary>
@@ -37,32 +37,37 @@ public sealed class PdfDocument
         printDocument.PrintPage += (_, e) =>
         {
             var page = Pages[next++];
-            foreach (var word in page.Words)
+            // Helvetica, the PDF standard font, which the system maps to a font of the same widths.
+            using var family = new FontFamily("Helvetica");
+            // The family's ascent as a share of its size: a letter is drawn from its top, a PDF places it by its baseline.
+            float ascent = family.GetCellAscent(FontStyle.Regular) / (float)family.GetEmHeight(FontStyle.Regular);
+            foreach (var letter in page.Letters)
             {
-                float size = (float)Math.Max(1, word.Letters[0].PointSize);
-                using var font = new Font(FontFamily.GenericSansSerif, size, GraphicsUnit.Point);
-                e.Graphics!.DrawString(word.Text, font, Brushes.Black,
-                    (float)word.BoundingBox.Left * PrinterUnitsPerPoint,
-                    (float)(page.Height - word.BoundingBox.Top) * PrinterUnitsPerPoint);
+                float size = (float)Math.Max(1, letter.PointSize);
+                using var font = new Font(family, size, GraphicsUnit.Point);
+                e.Graphics!.DrawString(letter.Value, font, Brushes.Black,
+                    (float)letter.StartBaseLine.X * PrinterUnitsPerPoint,
+                    ((float)(page.Height - letter.StartBaseLine.Y) - ascent * size) * PrinterUnitsPerPoint,
+                    StringFormat.GenericTypographic);
             }
-            using (var font = new Font(FontFamily.GenericSansSerif, 8, GraphicsUnit.Point))
-                e.Graphics!.DrawString(EvaluationLine, font, Brushes.Black, e.MarginBounds.Left, e.MarginBounds.Bottom);
+            using (var font = new Font(family, 8, GraphicsUnit.Point))
+                e.Graphics!.DrawString(EvaluationLine, font, Brushes.Black, e.MarginBounds.Left, 0);
             e.HasMorePages = next < Pages.Count;
         };
         printDocument.Print();
     }
 }
 
-/// <summary>One page of a <see cref="PdfDocument"/>: its height in points and its words.</summary>
+/// <summary>One page of a <see cref="PdfDocument"/>: its height in points and its letters.</summary>
 public sealed class PdfPage
 {
-    internal PdfPage(double height, List<Word> words)
+    internal PdfPage(double height, List<Letter> letters)
     {
         Height = height;
-        Words = words;
+        Letters = letters;
     }
 
     internal double Height { get; }
 
-    internal List<Word> Words { get; }
+    internal List<Letter> Letters { get; }
 }
