@@ -67,8 +67,14 @@ public sealed class PosLabelPrintJob : IDisposable
             throw new InvalidOperationException($"Printer '{printerName}' is not installed on this machine");
         }
 
-        // The paper size is taken from the printer's printable area.
+        // The paper size is taken from the printer's printable area, or from its default paper
+        // size when the driver reports no printable area.
         RectangleF area = document.PrinterSettings.DefaultPageSettings.PrintableArea;
+        if (area.IsEmpty)
+        {
+            PaperSize paper = document.PrinterSettings.DefaultPageSettings.PaperSize;
+            area = new RectangleF(0, 0, paper.Width, paper.Height);
+        }
         // PrintableArea is in hundredths of an inch, the same unit PaperSize uses; the fractions
         // are truncated.
         document.DefaultPageSettings.PaperSize = new PaperSize
