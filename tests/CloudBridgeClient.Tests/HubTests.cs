@@ -81,7 +81,7 @@ public class HubTests : IClassFixture<ServerStandIn>
             Data = Printed.Base64("Posted through the hub")
         })));
 
-        Assert.Contains("Posted through the hub", Assert.Single(pages));
+        Assert.Contains("Posted through the hub", Assert.Single(pages).Text);
         Assert.Contains("Printed PrintBytes to 'Receipt'", File.ReadAllText(FileLogger.LogPath));
     }
 
@@ -101,7 +101,7 @@ public class HubTests : IClassFixture<ServerStandIn>
                 Data = Convert.ToBase64String(Printed.Pdf("Started client prints"))
             })));
 
-            Assert.Contains("Started client prints", Assert.Single(pages));
+            Assert.Contains("Started client prints", Assert.Single(pages).Text);
         }
         finally
         {

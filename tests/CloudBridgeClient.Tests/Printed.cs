@@ -1,6 +1,6 @@
 using System.Diagnostics;
 using System.Text;
-using CloudBridgeClient.Services;
+using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Writer;
 
 // Jobs on one queue are told apart by the PDF they leave, so tests run one at a time.
@@ -27,8 +27,8 @@ internal static class Printed
     /// it); call before either is touched.</summary>
     public static void UseTestFolder() { }
 
-    /// <summary>Runs <paramref name="print"/> and returns the pages' text of the one PDF it leaves.</summary>
-    public static List<string> Capture(Action print)
+    /// <summary>Runs <paramref name="print"/> and returns the pages of the one PDF it leaves.</summary>
+    public static List<PrintedPage> Capture(Action print)
     {
         var before = Snapshot();
         print();
@@ -39,7 +39,7 @@ internal static class Printed
         Directory.Exists(OutputFolder) ? new HashSet<string>(Directory.GetFiles(OutputFolder, "*.pdf")) : new HashSet<string>();
 
     /// <summary>Waits up to 60 s for a PDF that is not in <paramref name="before"/> and reads its pages.</summary>
-    public static List<string> WaitForPdf(HashSet<string> before)
+    public static List<PrintedPage> WaitForPdf(HashSet<string> before)
     {
         var clock = Stopwatch.StartNew();
         while (clock.Elapsed < TimeSpan.FromSeconds(60))
@@ -51,9 +51,9 @@ internal static class Printed
                 {
                     using var document = UglyToad.PdfPig.PdfDocument.Open(fresh);
                     // In reading order: lines top down, words left to right.
-                    return document.GetPages().Select(page => string.Join(" ", page.GetWords()
+                    return document.GetPages().Select(page => new PrintedPage(page.GetWords()
                         .OrderByDescending(w => Math.Round(w.BoundingBox.Bottom)).ThenBy(w => w.BoundingBox.Left)
-                        .Select(w => w.Text))).ToList();
+                        .ToList())).ToList();
                 }
                 catch (Exception) when (clock.Elapsed < TimeSpan.FromSeconds(55))
                 {
@@ -82,4 +82,12 @@ internal static class Printed
     }
 
     public static string Base64(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
+}
+
+/// <summary>The words of one printed page, in reading order.</summary>
+internal sealed class PrintedPage(List<Word> words)
+{
+    public List<Word> Words { get; } = words;
+
+    public string Text => string.Join(" ", Words.Select(w => w.Text));
 }
