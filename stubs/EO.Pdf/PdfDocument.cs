@@ -20,9 +20,7 @@ public sealed class PdfDocument
     /// <summary>Parses the PDF; a stream that is not a PDF throws.</summary>
     public PdfDocument(Stream stream)
     {
-        using var buffer = new MemoryStream();
-        stream.CopyTo(buffer);
-        using var document = UglyToad.PdfPig.PdfDocument.Open(buffer.ToArray());
+        using var document = UglyToad.PdfPig.PdfDocument.Open(stream);
         Pages = document.GetPages().Select(page => new PdfPage(page.Height, page.Letters.ToList())).ToList();
     }
 
@@ -39,7 +37,8 @@ public sealed class PdfDocument
             var page = Pages[next++];
             // Helvetica, the PDF standard font, which the system maps to a font of the same widths.
             using var family = new FontFamily("Helvetica");
-            // The family's ascent as a share of its size: a letter is drawn from its top, a PDF places it by its baseline.
+            // The family's ascent as a share of its size: a letter is drawn from its top, while a PDF
+            // places it by its baseline.
             float ascent = family.GetCellAscent(FontStyle.Regular) / (float)family.GetEmHeight(FontStyle.Regular);
             foreach (var letter in page.Letters)
             {
