@@ -213,8 +213,7 @@ public class TrayApplicationContext : ApplicationContext
 		}
 
 		_notifyIcon.Dispose();
-		// Disposed last; any BeginInvokeOnUi after this lands in the ObjectDisposedException
-		// handler.
+		// Disposed last; any BeginInvokeOnUi after this lands in its exception handlers.
 		_sync.Dispose();
 		ExitThread();
 	}
@@ -225,7 +224,9 @@ public class TrayApplicationContext : ApplicationContext
 		{
 			// StateChanged fires on background threads; UI controls may only be touched from the
 			// thread that created them.
-			if (_sync.InvokeRequired)
+			// A disposed control has no handle and reports no InvokeRequired, so it is sent to
+			// BeginInvoke too, which throws instead of running the action on this thread.
+			if (_sync.InvokeRequired || !_sync.IsHandleCreated)
 			{
 				_sync.BeginInvoke(action);
 			}

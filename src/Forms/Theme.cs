@@ -130,7 +130,7 @@ internal static class Theme
         // face the body.
         AddEdge(header, DockStyle.Bottom);
 
-        var icon = TryLoadAppIcon(32);
+        using var icon = TryLoadAppIcon(32);
         if (icon is not null)
         {
             header.Controls.Add(new PictureBox

@@ -105,10 +105,15 @@ public class HubClient : IAsyncDisposable
 			{
 				SetState(ConnectionState.Connected, "Reconnected");
 			}
+			// As in StartAsync, a connection with nothing registered is stopped so that Closed retries.
+			else if (!token.IsCancellationRequested && _connection is { } connection)
+			{
+				try { await connection.StopAsync().ConfigureAwait(false); } catch { }
+			}
 		};
 
-		// Closed fires only once automatic reconnect gives up; the captured token makes a stopped
-		// or replaced connection ignore its own close.
+		// Closed fires once automatic reconnect gives up or a failed registration stops the
+		// connection; the captured token makes a stopped or replaced connection ignore its own close.
 		_connection.Closed += async error =>
 		{
 			if (token.IsCancellationRequested)
@@ -170,9 +175,11 @@ public class HubClient : IAsyncDisposable
 		{
 			await connection.StartAsync(token).ConfigureAwait(false);
 			// A failed registration has already set Disconnected in RegisterPrintersAsync, so no
-			// Connected state is reported here.
+			// Connected state is reported here. Nothing registered means no actions arrive, so the
+			// connection is stopped and its Closed handler schedules the retry.
 			if (!await RegisterPrintersAsync().ConfigureAwait(false))
 			{
+				try { await connection.StopAsync().ConfigureAwait(false); } catch { }
 				return;
 			}
 			// Only a fully registered connection clears the refusal flag and restores the fast

@@ -58,14 +58,22 @@ public class HubTests : IClassFixture<ServerStandIn>
     }
 
     [Fact]
-    public async Task RestartAsync_with_a_wrong_api_key_reports_the_refusal()
+    public async Task RestartAsync_with_a_wrong_api_key_reports_the_refusal_and_closes_for_the_retry()
     {
         await using var hub = new HubClient();
+        var closed = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        hub.StateChanged += (state, detail) =>
+        {
+            if (state == ConnectionState.Disconnected && detail == "Closed") closed.TrySetResult(true);
+        };
 
         var (state, detail) = await RestartAsync(hub, SavedSettings("refused-test", Guid.NewGuid().ToString()));
 
         Assert.Equal(ConnectionState.Disconnected, state);
         Assert.StartsWith("Server refused the connection", detail);
+        // A refused connection left open would never be retried.
+        Assert.True(await Task.WhenAny(closed.Task, Task.Delay(TimeSpan.FromSeconds(10))) == closed.Task,
+            "The refused connection was left open");
     }
 
     [Fact]
