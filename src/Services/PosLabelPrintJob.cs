@@ -209,7 +209,7 @@ public sealed class PosLabelPrintJob : IDisposable
         using Bitmap barcodeBitmap = barcodeWriter.Write(_item.Barcode);
 
         // Back to printer units from device pixels.
-        float barcodeHeightPrinter = barcodeBitmap.Height / (g.DpiY / UnitsPerInch);
+        float barcodeHeightPrinter = barcodeBitmap.Height / dpiHeight;
         float barcodeWidthPrinter = barcodeBitmap.Width / dpiWidth;
 
         // Horizontally centered within the content column.
