@@ -186,13 +186,13 @@ public sealed class PosLabelPrintJob : IDisposable
             : columnWidth;
 
         // The bitmap is rendered at the device resolution.
-        float dpiWidth = g.DpiX / UnitsPerInch;
+        float pixelsPerUnitX = g.DpiX / UnitsPerInch;
         // Device pixels per printer unit; for example 203 DPI gives 2.03.
-        float dpiHeight = g.DpiY / UnitsPerInch;
+        float pixelsPerUnitY = g.DpiY / UnitsPerInch;
 
         // At least 1 pixel, since the writer needs positive dimensions.
-        int bitmapWidth = Math.Max(1, (int)Math.Round(barcodeColumnWidth * dpiWidth));
-        int bitmapHeight = Math.Max(1, (int)Math.Round(barcodeHeight * dpiHeight));
+        int bitmapWidth = Math.Max(1, (int)Math.Round(barcodeColumnWidth * pixelsPerUnitX));
+        int bitmapHeight = Math.Max(1, (int)Math.Round(barcodeHeight * pixelsPerUnitY));
 
         var barcodeWriter = new BitmapWriter();
         barcodeWriter.Format = ToZXingFormat(_item.BarcodeFormat);
@@ -209,8 +209,8 @@ public sealed class PosLabelPrintJob : IDisposable
         using Bitmap barcodeBitmap = barcodeWriter.Write(_item.Barcode);
 
         // Back to printer units from device pixels.
-        float barcodeHeightPrinter = barcodeBitmap.Height / dpiHeight;
-        float barcodeWidthPrinter = barcodeBitmap.Width / dpiWidth;
+        float barcodeHeightPrinter = barcodeBitmap.Height / pixelsPerUnitY;
+        float barcodeWidthPrinter = barcodeBitmap.Width / pixelsPerUnitX;
 
         // Horizontally centered within the content column.
         float barcodeLeft = marginX + (columnWidth - barcodeWidthPrinter) / 2;
@@ -235,9 +235,9 @@ public sealed class PosLabelPrintJob : IDisposable
         // The caption sits centered below the bars.
         SizeF captionSize = g.MeasureString(_item.Barcode, captionFont);
         // The caption is centred in the column on its own width, not on the bars' width.
-        float captionedCenteredBarsLeft = marginX + (columnWidth - captionSize.Width) / 2;
+        float captionLeft = marginX + (columnWidth - captionSize.Width) / 2;
 
-        g.DrawString(_item.Barcode, captionFont, Brushes.Black, captionedCenteredBarsLeft,
+        g.DrawString(_item.Barcode, captionFont, Brushes.Black, captionLeft,
             barcodeTop + barcodeHeightPrinter + Mm(0.3f));
     }
 
