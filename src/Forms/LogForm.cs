@@ -57,7 +57,7 @@ public class LogForm : Form
 
     private void BuildLayout()
     {
-        // The footer flow appears to lay buttons out right to left, so Close is added first to sit
+        // The footer flow lays buttons out right to left, so Close is added first to sit
         // at the far edge.
         var (footer, footerFlow) = Theme.Footer();
         var closeButton = Theme.SecondaryButton("Close");
@@ -124,7 +124,7 @@ public class LogForm : Form
             _log.Select(start, line.Length);
             _log.SelectionColor = Theme.ConsoleError;
         }
-        // Assumes a 19-character timestamp prefix such as "2000-01-01 00:00:00"; shorter lines
+        // Assumes a 19-character timestamp prefix such as "01-01-2000 00:00:00"; shorter lines
         // keep the default colour.
         if (line.Length >= 19)
         {
